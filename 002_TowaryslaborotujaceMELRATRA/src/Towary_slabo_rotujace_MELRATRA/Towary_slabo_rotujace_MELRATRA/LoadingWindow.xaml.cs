@@ -1,0 +1,15 @@
+using System.Windows;
+
+namespace TowarySlaboRotujace
+{
+    /// <summary>
+    /// Interaction logic for LoadingWindow.xaml
+    /// </summary>
+    public partial class LoadingWindow : Window
+    {
+        public LoadingWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
