@@ -24,7 +24,7 @@ namespace TowarySlaboRotujace.Dane.Analiza
                 p.NadwyzkaWartosc += w.NadwyzkaWartosc;
                 switch (w.Klasa)
                 {
-                    case EKlasaRotacji.Martwy:
+                    case EKlasaRotacji.MartwyZapas:
                         p.MartwePozycje++;
                         p.MartweWartosc += w.WartoscAnalizy;
                         break;

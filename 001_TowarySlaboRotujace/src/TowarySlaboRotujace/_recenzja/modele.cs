@@ -2,12 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Data.SqlClient;
 
-namespace TowarySlaboRotujace.Dane
-{
-    /// <summary>Stan wersji Subiekta GT.</summary>
-    public enum EStanWersji { Zgodna, Starsza, Nieznana }
-}
-
 namespace TowarySlaboRotujace.Dane.Analiza
 {
     /// <summary>Format wartości w komórce — wspólny dla widoku i eksportu.</summary>
