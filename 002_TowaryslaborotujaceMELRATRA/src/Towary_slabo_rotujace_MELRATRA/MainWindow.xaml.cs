@@ -654,7 +654,7 @@ namespace TowarySlaboRotujace
                 {
                     lock (UstawieniaGlobalne.BlokadaOdswiezania)
                         return UstawieniaGlobalne.OdswiezStanLicencji(nip, klucz, nipPodmiotu, proby,
-                            wymusPobranieZSerwera: wymusPobranieZSerwera);
+                            wymusPobranie: wymusPobranieZSerwera);
                 });
             }
             finally

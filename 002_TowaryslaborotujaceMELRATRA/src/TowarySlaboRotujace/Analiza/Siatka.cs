@@ -19,11 +19,11 @@ namespace TowarySlaboRotujace.Analiza
     {
         public static string Format(EFormat f) => f switch
         {
-            EFormat.Waluta => "{0:N2}",
-            EFormat.Liczba => "{0:#,##0.###}",
+            EFormat.Kwota => "{0:N2}",
+            EFormat.Ilosc => "{0:#,##0.###}",
             EFormat.Procent => "{0:N1} %",
-            EFormat.Procent2 => "{0:N2}",
-            EFormat.Calkowita => "{0:N0}",
+            EFormat.Liczba => "{0:N2}",
+            EFormat.Dni => "{0:N0}",
             EFormat.Data => "{0:yyyy-MM-dd}",
             _ => null,
         };

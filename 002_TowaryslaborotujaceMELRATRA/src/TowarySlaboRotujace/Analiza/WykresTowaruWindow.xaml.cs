@@ -10,7 +10,7 @@ namespace TowarySlaboRotujace.Analiza
 {
     public partial class WykresTowaruWindow : Window
     {
-        private Profil Aktywny => Ustawienia.Aktywny;
+        private Profil Aktywny => UIManager.Ustawienia.Aktywny;
 
         // Przy zamknięciu okna anulowanie wczytywania danych.
         private readonly CancellationTokenSource _anulowanie

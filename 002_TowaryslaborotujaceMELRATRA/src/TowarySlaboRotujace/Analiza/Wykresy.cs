@@ -22,8 +22,8 @@ namespace TowarySlaboRotujace.Analiza
 
         public static readonly EKlasaRotacji[] KlasyStruktury = new[]
         {
-            EKlasaRotacji.Krytyczny, EKlasaRotacji.Slabyrotujacy,
-            EKlasaRotacji.Zalegajacy, EKlasaRotacji.Wysokierotujacy
+            EKlasaRotacji.MartwyZapas, EKlasaRotacji.BardzoWolny,
+            EKlasaRotacji.Wolny, EKlasaRotacji.Normalny
         };
 
         public static readonly string[] PrzedzialyWieku = new[]
@@ -33,10 +33,10 @@ namespace TowarySlaboRotujace.Analiza
         {
             switch (k)
             {
-                case EKlasaRotacji.Krytyczny: return new SKColor(198, 40, 40);
-                case EKlasaRotacji.Slabyrotujacy: return new SKColor(244, 81, 30);
-                case EKlasaRotacji.Zalegajacy: return Akcent2;
-                case EKlasaRotacji.Wysokierotujacy: return new SKColor(46, 125, 50);
+                case EKlasaRotacji.MartwyZapas: return new SKColor(198, 40, 40);
+                case EKlasaRotacji.BardzoWolny: return new SKColor(244, 81, 30);
+                case EKlasaRotacji.Wolny: return Akcent2;
+                case EKlasaRotacji.Normalny: return new SKColor(46, 125, 50);
                 default: return new SKColor(84, 110, 122);
             }
         }

@@ -108,7 +108,7 @@ namespace TowarySlaboRotujace.Analiza
                 DataOd = _parametryListy.DataOd, DataDo = _parametryListy.DataDo,
                 Dzis = _parametryListy.Dzis, ZaokraglajWGore = checkZaokraglaj.IsChecked == true
             };
-            u.Metoda = radioStale.IsChecked == true ? EMetodaStanow.StalaWartosc
+            u.Metoda = radioStale.IsChecked == true ? EMetodaStanow.Stale
                 : radioWyzeruj.IsChecked == true ? EMetodaStanow.Wyzeruj : EMetodaStanow.ZeSprzedazy;
 
             if (!Calkowita(textBufor.Text, 0, 365, out int bufor))
@@ -118,7 +118,7 @@ namespace TowarySlaboRotujace.Analiza
             par.BuforDni = bufor;
             par.CzasDostawyDomyslnyDni = dostawa;
 
-            if (u.Metoda == EMetodaStanow.StalaWartosc)
+            if (u.Metoda == EMetodaStanow.Stale)
             {
                 if (!Dziesietna(textStalyMin.Text, out decimal sm))
                     return "Stan minimalny: liczba nieujemna (np. 10 albo 2,5).";
@@ -138,10 +138,10 @@ namespace TowarySlaboRotujace.Analiza
 
         private void PokazPodsumowanie()
         {
-            int doZapisu = _pozycje.Count(p => p.Status == EStatusZmiany.DoZapisu);
+            int doZapisu = _pozycje.Count(p => p.Status == EStatusZmiany.Zmiana);
             int bezZmian = _pozycje.Count(p => p.Status == EStatusZmiany.BezZmian);
             int bledne = _pozycje.Count(p => p.Status == EStatusZmiany.BlednaWartosc);
-            int demo = _pozycje.Count(p => p.Status == EStatusZmiany.DemoLimit);
+            int demo = _pozycje.Count(p => p.Status == EStatusZmiany.PominietoDemo);
             textPodsumowanie.Text = "Do zapisu: " + doZapisu + " · bez zmian: " + bezZmian
                 + (bledne > 0 ? " · błędne wartości: " + bledne : "")
                 + (demo > 0 ? " · pominięte w wersji demo: " + demo : "");
@@ -194,7 +194,7 @@ namespace TowarySlaboRotujace.Analiza
             grid.Items.Refresh();
             PokazPodsumowanie();
 
-            var doZapisu = _pozycje.Where(p => p.Status == EStatusZmiany.DoZapisu).ToList();
+            var doZapisu = _pozycje.Where(p => p.Status == EStatusZmiany.Zmiana).ToList();
             if (doZapisu.Count == 0)
             {
                 MessageBox.Show(this, "Nie ma czego zapisać: wszystkie zaznaczone towary mają już te wartości " +
@@ -257,7 +257,7 @@ namespace TowarySlaboRotujace.Analiza
             {
                 if (_anulowanie.IsCancellationRequested || bledyZRzedu >= MaksBledowZRzedu)
                 {
-                    p.UstawStatus(EStatusZmiany.NieZapisano, "Nie zapisano (przerwano)");
+                    p.UstawStatus(EStatusZmiany.Przerwano, "Nie zapisano (przerwano)");
                     continue;
                 }
                 textPodsumowanie.Text = "Zapis " + (++nr) + " z " + doZapisu.Count + ": " + p.Symbol;
@@ -274,7 +274,7 @@ namespace TowarySlaboRotujace.Analiza
                 catch (Exception ex)
                 {
                     bledyZRzedu++;
-                    p.UstawStatus(EStatusZmiany.BladZapisu, "Błąd: " + ex.Message);
+                    p.UstawStatus(EStatusZmiany.Blad, "Błąd: " + ex.Message);
                     log.Loguj(opis + ": BŁĄD " + ex.Message + (ex.InnerException != null ? " | " + ex.InnerException : ""), ERodzajInfo.Blad);
                 }
                 pasekPostepu.Value = nr;
@@ -304,13 +304,13 @@ namespace TowarySlaboRotujace.Analiza
                         zgodne++;
                     }
                     else
-                        p.UstawStatus(EStatusZmiany.BladZapisu,
+                        p.UstawStatus(EStatusZmiany.Blad,
                             "Zapisano, ale w bazie jest inna wartość: min " + Liczba(p.ObecnyMin));
                 }
             }
             grid.Items.Refresh();
-            int bledy = doZapisu.Count(p => p.Status == EStatusZmiany.BladZapisu);
-            int nieZapisane = doZapisu.Count(p => p.Status == EStatusZmiany.NieZapisano);
+            int bledy = doZapisu.Count(p => p.Status == EStatusZmiany.Blad);
+            int nieZapisane = doZapisu.Count(p => p.Status == EStatusZmiany.Przerwano);
             textPodsumowanie.Text = "Zapisano i sprawdzono: " + zgodne + " z " + doZapisu.Count
                 + (bledy > 0 ? " · błędy: " + bledy : "")
                 + (nieZapisane > 0 ? " · nie zapisano: " + nieZapisane : "");
