@@ -23,9 +23,10 @@ namespace TowarySlaboRotujace.Serwis
         public void Loguj(string wiadomosc, ERodzajInfo rodzaj)
         {
             DateTime teraz = DateTime.Now;
+            string czas = teraz.ToString("yyyy-MM-dd HH:mm:ss");
             string wpis = rodzaj == ERodzajInfo.Naglowek
-                ? Environment.NewLine + "==================== " + teraz.ToString("yyyy-MM-dd HH:mm:ss") + " " + wiadomosc + " ====================" + Environment.NewLine
-                : teraz.ToString("yyyy-MM-dd HH:mm:ss") + " [" + rodzaj + "] " + wiadomosc + Environment.NewLine;
+                ? Environment.NewLine + "==================== " + czas + " " + wiadomosc + " ====================" + Environment.NewLine
+                : czas + " [" + rodzaj + "] " + wiadomosc + Environment.NewLine;
             lock (Blokada)
             {
                 Directory.CreateDirectory(_katalog);
