@@ -8,12 +8,12 @@ namespace TowarySlaboRotujace.Dane.Tests
     public class ZmianaStanowTests
     {
         /// <summary>Towar sprzedawany po 1,3 szt. dziennie, stan min w kartotece w opakowaniach po 6 szt.</summary>
-        private static PozycjaZmianyStanow Pozycja(decimal? obecnyMin = 1, int czasDostawy = 0, bool demo = false)
+        private static PozycjaZmianyStanow Pozycja(decimal? obecnyMin = 1, int czasDostawy = 0, bool demo = false, int rodzaj = 1)
         {
             return new PozycjaZmianyStanow(new WierszAnalizy
             {
                 SredniaDzienna = 1.3m, CzasDostawyDni = czasDostawy, PrzelicznikJmStanuMin = 6m,
-                StanMinWJm = obecnyMin, Demo = demo
+                StanMinWJm = obecnyMin, Demo = demo, RodzajKod = rodzaj
             });
         }
 
@@ -25,12 +25,13 @@ namespace TowarySlaboRotujace.Dane.Tests
         [Fact]
         public void WyliczNowe_ze_sprzedazy_w_pelnych_opakowaniach_kartoteki()
         {
-            // 1,3 x (7 + 7) = 18,2 szt. = 3,03 opakowania; z czasem dostawy z kartoteki: 1,3 x (3 + 7) = 13 szt.
-            var pozycje = new List<PozycjaZmianyStanow> { Pozycja(), Pozycja(czasDostawy: 3) };
+            // 1,3 x (7 + 7) = 18,2 szt. = 3,03 opakowania; z czasem dostawy z kartoteki: 1,3 x (3 + 7) = 13 szt.;
+            // usługa (rodzaj 2) nie ma stanu minimalnego.
+            var pozycje = new List<PozycjaZmianyStanow> { Pozycja(), Pozycja(czasDostawy: 3), Pozycja(rodzaj: 2) };
             var u = new UstawieniaZmianyStanow { Metoda = EMetodaStanow.ZeSprzedazy };
 
             ZmianaStanow.WyliczNowe(pozycje, u, Parametry(true));
-            Assert.Equal(new[] { 4m, 3m }, pozycje.Select(p => p.NowyMin));
+            Assert.Equal(new[] { 4m, 3m, 0m }, pozycje.Select(p => p.NowyMin));
             Assert.All(pozycje, p => Assert.Equal(EStatusZmiany.Zmiana, p.Status));
 
             ZmianaStanow.WyliczNowe(pozycje, u, Parametry(false));

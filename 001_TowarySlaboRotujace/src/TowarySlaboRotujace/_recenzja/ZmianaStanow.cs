@@ -107,7 +107,9 @@ namespace TowarySlaboRotujace.Dane.Analiza
                 switch (u.Metoda)
                 {
                     case EMetodaStanow.ZeSprzedazy:
-                        p.NowyMin = PropozycjaStanow.WJednostceKartoteki(p.Wiersz, PropozycjaStanow.Policz(p.Wiersz, par));
+                        // usługa i opłata bez stanu minimalnego — jak w PropozycjaStanow.Wylicz
+                        p.NowyMin = p.Wiersz.RodzajKod == 2 || p.Wiersz.RodzajKod == 16 ? 0
+                            : PropozycjaStanow.WJednostceKartoteki(p.Wiersz, PropozycjaStanow.Policz(p.Wiersz, par));
                         break;
                     case EMetodaStanow.Stale:
                         p.NowyMin = u.StalyMin;
