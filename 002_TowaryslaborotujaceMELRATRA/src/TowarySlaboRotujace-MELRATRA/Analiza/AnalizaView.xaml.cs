@@ -114,6 +114,8 @@ namespace TowarySlaboRotujace.Analiza
         /// <summary>Zapamiętuje w profilu zakres dat, magazyn, grupę i opcje filtrów z ekranu.</summary>
         public void ZapiszDoProfilu()
         {
+            if (!dataDo.SelectedDate.HasValue) return;  // zakładka jeszcze nie wczytana z profilu — nie nadpisuj go pustymi polami
+
             var profil = Aktywny;
 
             if (dataOd.SelectedDate.HasValue && dataDo.SelectedDate.HasValue
