@@ -19,6 +19,9 @@ namespace TowarySlaboRotujace
 
         private void Application_Startup(object sender, StartupEventArgs e)
         {
+            // Strony kodowe windows-1250/iso-8859-2 (np. panel promocyjny) — na .NET trzeba je zarejestrować.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
             DispatcherUnhandledException += App_DispatcherUnhandledException;
 
             // Jedna instancja okna: druga próba uruchomienia zgłasza żądanie pokazania istniejącego okna
@@ -71,6 +74,7 @@ namespace TowarySlaboRotujace
                 textBlockWersja = {Text = "Wersja: " + UstawieniaGlobalne.Wersja}
             };
             loadingWindow.Show();
+            loadingWindow.Refresh();
             okno = new MainWindow();
             loadingWindow.Close();
             Current.MainWindow = okno;
