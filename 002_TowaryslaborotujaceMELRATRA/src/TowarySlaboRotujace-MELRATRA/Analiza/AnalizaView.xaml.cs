@@ -40,6 +40,7 @@ namespace TowarySlaboRotujace.Analiza
         private int _pokolenieLiczenia;   // numer bieżącego liczenia — wynik starszego liczenia nie nadpisuje nowszego
         private int _pokolenieSlownikow;  // to samo dla wczytywania magazynów i grup; inaczej zmiana profilu w trakcie wczytania mogłaby wstawić do okna analizy słowniki z poprzedniego podmiotu
         private bool _demoListy;     // czy lista powstała w trybie demo
+        private DanePolaczenia _daneListy;  // połączenie, z którego liczona jest lista — jej TowarId dotyczą tej bazy
         private bool _wczytywanieFiltrow;
         private HashSet<EKlasaRotacji> _filtrKlas;
         private string _filtrTekstu = "";
@@ -67,6 +68,14 @@ namespace TowarySlaboRotujace.Analiza
         public void OdswiezPolaczenie()
         {
             var maPolaczenie = MainWindow.DanePolaczeniaAktywne != null;
+            // Lista innego serwera lub podmiotu nie zostaje pod nowym połączeniem: stany minimalne zapisałyby się w obcych kartotekach.
+            if (maPolaczenie && _daneListy != null
+                && (!string.Equals(_daneListy.Serwer, MainWindow.DanePolaczeniaAktywne.Serwer, StringComparison.OrdinalIgnoreCase)
+                    || !string.Equals(_daneListy.Baza, MainWindow.DanePolaczeniaAktywne.Baza, StringComparison.OrdinalIgnoreCase)))
+            {
+                WyczyscPoZmianieProfilu();
+                textStatus.Text = "Zmieniono podmiot. Kliknij „Wylicz”, żeby policzyć listę dla niego.";
+            }
             borderBrakPolaczenia.Visibility = maPolaczenie ? Visibility.Collapsed : Visibility.Visible;
             buttonWylicz.IsEnabled = maPolaczenie;
             if (maPolaczenie) _ = WczytajSlownikiAsync(MainWindow.DanePolaczeniaAktywne);
@@ -130,7 +139,7 @@ namespace TowarySlaboRotujace.Analiza
         }
 
         /// <summary>
-        /// Wołane przez MainWindow przy wczytaniu/usunięciu profilu: anuluj trwające liczenie i słowniki,
+        /// Wołane przez MainWindow przy wczytaniu/usunięciu profilu (i przy połączeniu z innym podmiotem): anuluj trwające liczenie i słowniki,
         /// wyczyść wynik, pokaż placeholder. Pokolenia (<see cref="_pokolenieLiczenia"/>, <see cref="_pokolenieSlownikow"/>)
         /// gwarantują, że dokończone zadanie z poprzedniego profilu nie nadpisze nowego stanu.
         /// </summary>
@@ -141,6 +150,7 @@ namespace TowarySlaboRotujace.Analiza
             _pokolenieSlownikow++;
 
             _wiersze = null;
+            _daneListy = null;
             _widok = null;
             grid.ItemsSource = null;
 
@@ -284,6 +294,7 @@ namespace TowarySlaboRotujace.Analiza
             _anulowanie?.Cancel();
             var anulowanie = _anulowanie = new CancellationTokenSource();
             var moje = ++_pokolenieLiczenia;
+            _daneListy = dane;
             var wDemo = UstawieniaGlobalne.Demo;
             UstawLiczenie(true, "Trwa liczenie...");
 
