@@ -161,7 +161,7 @@ namespace TowarySlaboRotujace.Analiza
             chartStruktura.Series = new ISeries[0];
             chartWiek.Series = new ISeries[0];
             PokazKafle(null);
-            nakladkaLiczenia.Visibility = Visibility.Collapsed;
+            UstawLiczenie(false, "");  // przerwane liczenie nie zostawia zablokowanych filtrów i przycisków
             textStatus.Text = "Zmieniono profil. Połącz się z podmiotem i kliknij „Wylicz”.";
         }
 
