@@ -909,8 +909,10 @@ namespace TowarySlaboRotujace
             try
             {
                 ZapiszKontrolkiDoProfilu();
-                UIManager.Zapisz();
-                MessageBox.Show("Ustawienia profilu zostały zapisane.", "Sukces", MessageBoxButton.OK, MessageBoxImage.Information);
+                if (UIManager.Zapisz())
+                    MessageBox.Show("Ustawienia profilu zostały zapisane.", "Sukces", MessageBoxButton.OK, MessageBoxImage.Information);
+                else
+                    MessageBox.Show("Nie udało się zapisać ustawień profilu. Szczegóły zapisano w logu (O programie, Katalog logów).", "Błąd", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch (Exception ex)
             {

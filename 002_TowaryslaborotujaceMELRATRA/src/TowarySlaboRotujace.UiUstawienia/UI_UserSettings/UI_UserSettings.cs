@@ -205,12 +205,13 @@ namespace TowarySlaboRotujace.UI_UserSettings
 
         private static bool _znanaZawartoscPliku = false;
 
-        public static void Zapisz()
+        /// <summary>Zapisuje ustawienia do pliku; false, gdy zapis się nie udał (przyczyna w logu).</summary>
+        public static bool Zapisz()
         {
             if (!_znanaZawartoscPliku)
             {
                 Loguj("Pominięto zapis ustawień: nie udało się wcześniej wczytać pliku, więc zapis nadpisałby istniejącą konfigurację pustymi danymi. Zamknij program i sprawdź plik: " + LocalPath, ERodzajInfo.Blad);
-                return;
+                return false;
             }
 
             XmlSerializer ser = new XmlSerializer(typeof(UstawieniaAplikacji));
@@ -257,9 +258,10 @@ namespace TowarySlaboRotujace.UI_UserSettings
                     catch
                     {
                     }
-                    break;
+                    return false;
                 }
             }
+            return true;
         }
 
         public static void Wczytaj()

@@ -127,9 +127,12 @@ new PoleLiczbowe
             try
             {
                 ZapiszDoModelu();
-                UIManager.Zapisz();
+                bool zapisano = UIManager.Zapisz();
                 UstawieniaZapisane?.Invoke();
-                MessageBox.Show("Ustawienia zostały zapisane.", "Sukces", MessageBoxButton.OK, MessageBoxImage.Information);
+                if (zapisano)
+                    MessageBox.Show("Ustawienia zostały zapisane.", "Sukces", MessageBoxButton.OK, MessageBoxImage.Information);
+                else
+                    MessageBox.Show("Nie udało się zapisać ustawień. Szczegóły zapisano w logu (O programie, Katalog logów).", "Błąd", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch (Exception ex)
             {
