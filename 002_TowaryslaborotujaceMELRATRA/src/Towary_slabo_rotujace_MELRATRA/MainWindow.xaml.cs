@@ -539,7 +539,8 @@ namespace TowarySlaboRotujace
         {
             return SferaService.Uruchomiona &&
                    DanePolaczeniaAktywne != null &&
-                   string.Equals(SferaService.BazaUruchomiona, DanePolaczeniaAktywne.Baza, StringComparison.OrdinalIgnoreCase);
+                   string.Equals(SferaService.BazaUruchomiona, DanePolaczeniaAktywne.Baza, StringComparison.OrdinalIgnoreCase) &&
+                   string.Equals(SferaService.SerwerUruchomiony, DanePolaczeniaAktywne.Serwer, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Operator z ekranu START; zwraca <c>null</c> i pokazuje zakładkę Start, jeśli nie wybrano.</summary>
@@ -614,7 +615,8 @@ namespace TowarySlaboRotujace
         {
             if (!SferaService.Uruchomiona) return;
             if (nowyPodmiot != null &&
-                string.Equals(SferaService.BazaUruchomiona, nowyPodmiot, StringComparison.OrdinalIgnoreCase))
+                string.Equals(SferaService.BazaUruchomiona, nowyPodmiot, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(SferaService.SerwerUruchomiony, textBoxSqlSerwer.Text, StringComparison.OrdinalIgnoreCase))
                 return;
             SferaService.ZakonczAsync();
             UstawStatusSfery("Nieuruchomiona", Brushes.Black);

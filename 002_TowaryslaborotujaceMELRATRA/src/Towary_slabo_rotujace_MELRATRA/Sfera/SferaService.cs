@@ -24,6 +24,7 @@ namespace TowarySlaboRotujace.Sfera
 
         public static bool Uruchomiona { get; private set; }
         public static string BazaUruchomiona { get; private set; }
+        public static string SerwerUruchomiony { get; private set; }
         public static InfoSfery Info { get; private set; }
 
         /// <summary>Uruchamia Sferę w tle dla podmiotu z <paramref name="dane"/> i loguje operatora.</summary>
@@ -69,6 +70,7 @@ namespace TowarySlaboRotujace.Sfera
             });
             Info = info;
             BazaUruchomiona = dane.Baza;
+            SerwerUruchomiony = dane.Serwer;
             Uruchomiona = true;
             return info;
         }
@@ -78,6 +80,7 @@ namespace TowarySlaboRotujace.Sfera
         {
             Uruchomiona = false;
             BazaUruchomiona = null;
+            SerwerUruchomiony = null;
             Info = null;
             return NaWatkuSfery(() =>
             {
