@@ -4,7 +4,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using TowarySlaboRotujace.Serwis;
-using TowarySlaboRotujace.Serwis.InterfejsMatrycy;
 using TowarySlaboRotujace.UI_UserSettings;
 
 namespace TowarySlaboRotujace

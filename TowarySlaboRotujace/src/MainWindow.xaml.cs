@@ -158,13 +158,13 @@ namespace TowarySlaboRotujace
                     this.WindowState = WindowState.Maximized;
                 if (t.Window_height > 0) this.Height = t.Window_height;
                 if (t.Window_width > 0) this.Width = t.Window_width;
-                double pionowy = SystemParameters.VirtualScreenWidth;
-                double poziomy = SystemParameters.VirtualScreenHeight;
-                double pionowoPos = SystemParameters.VirtualScreenLeft;
-                double poziomoPos = SystemParameters.VirtualScreenTop;
+                double szerokoscEkranu = SystemParameters.VirtualScreenWidth;
+                double wysokoscEkranu = SystemParameters.VirtualScreenHeight;
+                double lewaKrawedz = SystemParameters.VirtualScreenLeft;
+                double gornaKrawedz = SystemParameters.VirtualScreenTop;
                 if (t.Window_width > 0 &&
-                    t.Window_posX >= pionowoPos && t.Window_posX + 100 <= pionowoPos + pionowy &&
-                    t.Window_posY >= poziomoPos && t.Window_posY + 100 <= poziomoPos + poziomy)
+                    t.Window_posX >= lewaKrawedz && t.Window_posX + 100 <= lewaKrawedz + szerokoscEkranu &&
+                    t.Window_posY >= gornaKrawedz && t.Window_posY + 100 <= gornaKrawedz + wysokoscEkranu)
                 {
                     this.WindowStartupLocation = WindowStartupLocation.Manual;
                     this.Left = t.Window_posX;
@@ -1091,8 +1091,8 @@ namespace TowarySlaboRotujace
                 MessageBox.Show("Nazwa profilu nie może być pusta.", "Błędna nazwa", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return null;
             }
-            bool ostrawaZachowana = dozwolonaNazwa != null && string.Equals(nazwa, dozwolonaNazwa, StringComparison.OrdinalIgnoreCase);
-            if (!ostrawaZachowana && UIManager.Ustawienia.CzyIstniejeProfil(nazwa))
+            bool nazwaZachowana = dozwolonaNazwa != null && string.Equals(nazwa, dozwolonaNazwa, StringComparison.OrdinalIgnoreCase);
+            if (!nazwaZachowana && UIManager.Ustawienia.CzyIstniejeProfil(nazwa))
             {
                 MessageBox.Show("Istnieje już profil o nazwie \"" + nazwa + "\". Podaj inną nazwę.",
                     "Nazwa zajęta", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1120,12 +1120,12 @@ namespace TowarySlaboRotujace
 
                 string komunikat = info.Length > 1 ? (info[1] ?? "").Trim() : "";
                 if (komunikat == "-") komunikat = "";
-                string info1 = !string.IsNullOrWhiteSpace(komunikat)
+                string opisWersji = !string.IsNullOrWhiteSpace(komunikat)
                     ? komunikat
                     : (jestNowsza ? "Dostępna jest nowsza wersja (" + info[0] + "). Kliknij „Najnowsza wersja”, aby pobrać." : "");
-                if (!string.IsNullOrWhiteSpace(info1))
+                if (!string.IsNullOrWhiteSpace(opisWersji))
                 {
-                    textBoxWersjaInfo.Text = info1;
+                    textBoxWersjaInfo.Text = opisWersji;
                     textBoxWersjaInfo.Visibility = Visibility.Visible;
                 }
 

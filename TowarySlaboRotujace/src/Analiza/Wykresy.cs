@@ -142,18 +142,18 @@ namespace TowarySlaboRotujace.Analiza
                 {
                     var sumy = sprzedaz.Select((v, i) =>
                         Math.Max(0, v) + Math.Max(0, zapas[i])).ToList();
-                    var staj = sprzedaz.Select((v, i) =>
+                    var sprzedazProc = sprzedaz.Select((v, i) =>
                         sumy[i] > 0 ? Math.Max(0, v) / sumy[i] * 100 : 0).ToList();
-                    var moroz = zapas.Select((v, i) =>
+                    var zapasProc = zapas.Select((v, i) =>
                         sumy[i] > 0 ? Math.Max(0, v) / sumy[i] * 100 : 0).ToList();
                     sprzedazSerie = new StackedColumnSeries<double>
                     {
-                        Values = staj, Name = "Sprzedaż (%)",
+                        Values = sprzedazProc, Name = "Sprzedaż (%)",
                         Fill = new SolidColorPaint(Akcent), MaxBarWidth = 40
                     };
                     zapasSerie = new StackedColumnSeries<double>
                     {
-                        Values = moroz, Name = "Zapas (%)",
+                        Values = zapasProc, Name = "Zapas (%)",
                         Fill = new SolidColorPaint(Akcent2), MaxBarWidth = 40
                     };
                     etyk = v =>

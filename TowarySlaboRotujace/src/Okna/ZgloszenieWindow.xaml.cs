@@ -41,10 +41,10 @@ namespace TowarySlaboRotujace.Okna
                 try
                 {
                     string kategoria = "";
-                    ComboBoxItem szablonOfertyCB = comboBoxKategoria.SelectedItem as ComboBoxItem;
-                    if (szablonOfertyCB != null)
+                    ComboBoxItem wybranaKategoria = comboBoxKategoria.SelectedItem as ComboBoxItem;
+                    if (wybranaKategoria != null)
                     {
-                        kategoria = szablonOfertyCB.Content.ToString();
+                        kategoria = wybranaKategoria.Content.ToString();
                     }
 
                     string rodzajStr = rodzaj == ERodzajZgloszenia.Sugestia ? "Sugestia" : "Błąd";

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Windows;
 
-namespace TowarySlaboRotujace.Serwis.InterfejsMatrycy
+namespace TowarySlaboRotujace.Serwis
 {
     /// <summary>
     /// Jedna instancja programu: nazwany mutex wskazuje pierwszą instancję, a nazwane zdarzenie
