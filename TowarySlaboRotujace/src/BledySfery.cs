@@ -45,11 +45,11 @@ namespace TowarySlaboRotujace
                 case BAZA_STARSZA_OD_PROGRAMU:
                     return podstawa + " Uruchom Subiekta GT na tym podmiocie i wykonaj konwersję bazy, potem ponów operację.";
                 case BAZA_NIE_ISTNIEJE:
-                    return podstawa + " Na wskazanym serwerze nie ma podmiotu o tej nazwie albo nie da się go otworzyć. Sprawdź dane na ekranie START: „1. Połączenie z bazą danych”, „2. Podmiot” i „3. Sfera (operator Subiekta GT)”.";
+                    return podstawa + " Na wskazanym serwerze nie ma podmiotu o tej nazwie albo nie da się go otworzyć." + GDZIE_POPRAWIC;
                 case NIE_MOZNA_POLACZYC_Z_SERWEREM:
-                    return podstawa + " Serwer SQL odrzucił logowanie — sprawdź adres serwera, użytkownika i hasło SQL (albo autentykację Windows). Sprawdź dane na ekranie START: „1. Połączenie z bazą danych”, „2. Podmiot” i „3. Sfera (operator Subiekta GT)”.";
+                    return podstawa + " Serwer SQL odrzucił logowanie — sprawdź adres serwera, użytkownika i hasło SQL (albo autentykację Windows)." + GDZIE_POPRAWIC;
                 case BRAK_WYBRANEGO_UZYTKOWNIKA:
-                    return podstawa + " Subiekt GT nie zalogował operatora: nie ma takiego operatora w tym podmiocie, operator jest nieaktywny albo hasło jest błędne (także gdy hasło nie zostało wpisane). Sprawdź dane na ekranie START: „1. Połączenie z bazą danych”, „2. Podmiot” i „3. Sfera (operator Subiekta GT)”.";
+                    return podstawa + " Subiekt GT nie zalogował operatora: nie ma takiego operatora w tym podmiocie, operator jest nieaktywny albo hasło jest błędne (także gdy hasło nie zostało wpisane)." + GDZIE_POPRAWIC;
                 default:
                     return podstawa;
             }

@@ -233,9 +233,9 @@ namespace TowarySlaboRotujace
             {
                 string komunikat = PolaczenieSubiekta.OpiszBlad(blad, dane);
                 Loguj("Test połączenia SQL (" + dane.Opis() + ") nieudany: " + blad.GetType().Name + ": " + blad.Message, ERodzajInfo.Blad);
-                labelStatusExpSQL.Content = "Niepołączony";
+                labelStatusExpSQL.Content = UstawieniaGlobalne.StatusNiepolaczony;
                 labelStatusExpSQL.ToolTip = komunikat;
-                labelStatusPolaczeniaSQL.Content = "Niepołączony";
+                labelStatusPolaczeniaSQL.Content = UstawieniaGlobalne.StatusNiepolaczony;
                 textBlockBladSQL.Text = komunikat;
                 textBlockBladSQL.Visibility = Visibility.Visible;
                 expanderPolaczenieZBaza.IsExpanded = true;
@@ -245,8 +245,8 @@ namespace TowarySlaboRotujace
                 return;
             }
 
-            labelStatusExpSQL.Content = "Połączono";
-            labelStatusPolaczeniaSQL.Content = "Połączono";
+            labelStatusExpSQL.Content = UstawieniaGlobalne.StatusPolaczono;
+            labelStatusPolaczeniaSQL.Content = UstawieniaGlobalne.StatusPolaczono;
             ZmienExpanderNaZielono(expanderPolaczenieZBaza);
 
             _wczytywanieProfilu = true;
@@ -359,7 +359,7 @@ namespace TowarySlaboRotujace
             DanePolaczeniaAktywne = dane;
             string opis = info.NazwaDoTytulu + " · NIP " + info.NIP +
                 (string.IsNullOrEmpty(info.WersjaGT) ? "" : " · Subiekt GT " + info.WersjaGT);
-            UstawStatusPodmiotu("Połączono", opis, UstawieniaGlobalne.KolorSukces);
+            UstawStatusPodmiotu(UstawieniaGlobalne.StatusPolaczono, opis, UstawieniaGlobalne.KolorSukces);
             labelStatusExpPodmiot.ToolTip = null;
             textBlockPodmiotInfo.Text = info.NazwaPelna +
                 (string.IsNullOrEmpty(info.Miejscowosc) ? "" : ", " + info.Miejscowosc) +
@@ -409,7 +409,7 @@ namespace TowarySlaboRotujace
             PodmiotAktywny = null;
             DanePolaczeniaAktywne = null;
             borderOstrzezenieWersji.Visibility = Visibility.Collapsed;
-            UstawStatusPodmiotu("Niepołączony", "", UstawieniaGlobalne.KolorOstrzezenie);
+            UstawStatusPodmiotu(UstawieniaGlobalne.StatusNiepolaczony, "", UstawieniaGlobalne.KolorOstrzezenie);
             labelStatusExpPodmiot.ToolTip = null;
             textBlockPodmiotInfo.Text = "";
             ZmienExpanderNaCzerwono(expanderPodmiot);
@@ -869,7 +869,7 @@ namespace TowarySlaboRotujace
             p.MSSQL_User = textBoxSqlUser.Text;
             p.MSSQL_Password = passwordBoxSqlPassword.Password;
             p.MSSQL_Autentykacja = checkBoxAutentykacja.IsChecked == true;
-            if (labelStatusPolaczeniaSQL.Content.ToString() == "Połączono")
+            if (labelStatusPolaczeniaSQL.Content.ToString() == UstawieniaGlobalne.StatusPolaczono)
                 p.MSSQL_SkonfigurowanoPolaczenie = true;
 
             if (comboBoxPodmiot.SelectedItem is string szkicPodmiotu
@@ -956,9 +956,9 @@ namespace TowarySlaboRotujace
             UstawieniaGlobalne.AllInclusive = false;
             _pokoleniePolaczenia++;
             _logUzyciaWyslany = false;
-            labelStatusExpSQL.Content = "Niepołączony";
+            labelStatusExpSQL.Content = UstawieniaGlobalne.StatusNiepolaczony;
             labelStatusExpSQL.ToolTip = null;
-            labelStatusPolaczeniaSQL.Content = "Niepołączony";
+            labelStatusPolaczeniaSQL.Content = UstawieniaGlobalne.StatusNiepolaczony;
             ZmienExpanderNaCzerwono(expanderPolaczenieZBaza);
             UstawPodmiotNiepolaczony();
             UstawStatusSfery("Nieuruchomiona", Brushes.Black);

@@ -33,7 +33,7 @@ namespace TowarySlaboRotujace.Dane.Analiza
             TylkoZeStanem = true;
             ProgWolnyDni = 180;
             ProgBardzoWolnyDni = 365;
-            LimitCzasuSek = 120;
+            LimitCzasuSek = BazaSubiekta.DomyslnyLimitSek;
             BuforDni = 7;
             CzasDostawyDomyslnyDni = 7;
             ZaokraglajWGore = true;

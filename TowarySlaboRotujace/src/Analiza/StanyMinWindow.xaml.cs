@@ -134,7 +134,7 @@ namespace TowarySlaboRotujace.Analiza
         private static bool Dziesietna(string tekst, out decimal wartosc)
             => (decimal.TryParse((tekst ?? "").Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out wartosc)
                 || decimal.TryParse((tekst ?? "").Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out wartosc))
-               && wartosc >= 0 && wartosc <= 1000000000;
+               && wartosc >= 0 && wartosc <= ZmianaStanow.MaksWartosc;
 
         private void PokazPodsumowanie()
         {

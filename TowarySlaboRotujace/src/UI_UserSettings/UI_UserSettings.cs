@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
+using TowarySlaboRotujace.Dane;
 using TowarySlaboRotujace.Serwis;
 
 namespace TowarySlaboRotujace.UI_UserSettings
@@ -61,7 +62,7 @@ namespace TowarySlaboRotujace.UI_UserSettings
         public string Licencja_Klucz { get; set; } = "demo";
 
         // analiza
-        public int Analiza_LimitCzasuSek { get; set; } = 120;
+        public int Analiza_LimitCzasuSek { get; set; } = BazaSubiekta.DomyslnyLimitSek;
         public int Analiza_OkresDni { get; set; } = DomyslnyOkresDni;
         public int Analiza_MagazynId { get; set; } = -1;    // -1 = brak
         public int Analiza_GrupaId { get; set; } = -1;      // -1 = brak
@@ -76,8 +77,8 @@ namespace TowarySlaboRotujace.UI_UserSettings
         public int Analiza_TypWykresu { get; set; } = 0;   // 0-3
 
         // minimalizacja zapasów
-        public int MinOpt_BuforDni { get; set; } = 7;
-        public int MinOpt_CzasDostawyDomyslnyDni { get; set; } = 7;
+        public int MinOpt_BuforDni { get; set; } = DomyslnyBuforDni;
+        public int MinOpt_CzasDostawyDomyslnyDni { get; set; } = DomyslnyCzasDostawyDni;
         public bool MinOpt_ZaokraglajWGore { get; set; } = true;
 
         public Profil()
@@ -135,7 +136,7 @@ namespace TowarySlaboRotujace.UI_UserSettings
 
             if (Analiza_LimitCzasuSek <= 0)
 			{
-                Analiza_LimitCzasuSek = 120;
+                Analiza_LimitCzasuSek = BazaSubiekta.DomyslnyLimitSek;
             }
 
             if (Analiza_OkresDni <= 0)
