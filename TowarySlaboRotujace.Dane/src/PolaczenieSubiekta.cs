@@ -110,7 +110,7 @@ LEFT JOIN (SELECT TOP 1 adr_Nazwa, adr_NazwaPelna, adr_NIP, adr_Miejscowosc
             string baza = dane != null ? (dane.Baza ?? "") : "";
             string user = dane != null && !dane.AutentykacjaWindows ? (dane.Uzytkownik ?? "") : "";
 
-            if (ex is System.AggregateException agg && agg.InnerExceptions.Count > 0) ex = agg.InnerExceptions[0];
+            if (ex is AggregateException agg && agg.InnerExceptions.Count > 0) ex = agg.InnerExceptions[0];
 
             if (ex is SqlException sql)
             {

@@ -37,7 +37,7 @@ namespace TowarySlaboRotujace.Dane.Analiza
             int limitSek = par.LimitCzasuSek;
             List<MiesiacHistorii> miesiace = new List<MiesiacHistorii>();
             for (DateTime m = new DateTime(dataOd.Year, dataOd.Month, 1); m <= dataDo.Date; m = m.AddMonths(1))
-                miesiace.Add(new Analiza.MiesiacHistorii { Rok = m.Year, Miesiac = m.Month });
+                miesiace.Add(new MiesiacHistorii { Rok = m.Year, Miesiac = m.Month });
             if (miesiace.Count > MaksMiesiecy)
                 miesiace = miesiace.Skip(miesiace.Count - MaksMiesiecy).ToList();
 

@@ -123,7 +123,6 @@ OPTION (RECOMPILE)", ParametryListy(par), par.LimitCzasuSek, anulowanie);
         private static WierszAnalizy ZWiersza(DataRow r)
         {
             decimal? przeliczOdBazowej = Liczba(r["przelicznik_min"]);
-            var jmStanu = Tekst(r["tw_JednStanMin"]);
             return new WierszAnalizy
             {
                 TowarId = Convert.ToInt32(r["tw_Id"]),
@@ -134,7 +133,7 @@ OPTION (RECOMPILE)", ParametryListy(par), par.LimitCzasuSek, anulowanie);
                 Jm = Tekst(r["tw_JednMiary"]),
                 Zablokowany = r["tw_Zablokowany"] != DBNull.Value && Convert.ToBoolean(r["tw_Zablokowany"]),
                 CzasDostawyDni = Convert.ToInt32(r["czas_dostawy"]),
-                JmStanuMin = jmStanu,
+                JmStanuMin = Tekst(r["tw_JednStanMin"]),
                 PrzelicznikJmStanuMin = przeliczOdBazowej.HasValue && przeliczOdBazowej.Value > 0 ? przeliczOdBazowej.Value : 1m,
                 StanMinWJm = Liczba(r["tw_StanMin"]),
                 CenaZakupuKartoteka = Liczba(r["cena_zakupu"]),

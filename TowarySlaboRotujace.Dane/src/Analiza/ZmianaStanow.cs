@@ -146,7 +146,7 @@ namespace TowarySlaboRotujace.Dane.Analiza
         }
 
         /// <summary>Obecne stany min kartotek — wyłącznie towary przekazane w <paramref name="towary"/>.</summary>
-        public static Dictionary<int, decimal?> OdczytajZBazy(DanePolaczenia dane, IEnumerable<int> towary, int limitSek, System.Threading.CancellationToken anulowanie)
+        public static Dictionary<int, decimal?> OdczytajZBazy(DanePolaczenia dane, IEnumerable<int> towary, int limitSek, CancellationToken anulowanie)
         {
             var wynik = new Dictionary<int, decimal?>();
             foreach (List<int> paczka in Paczki(towary.Distinct().ToList(), 500))

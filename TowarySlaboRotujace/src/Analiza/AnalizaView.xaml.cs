@@ -547,7 +547,7 @@ namespace TowarySlaboRotujace.Analiza
 
             try
             {
-                global::TowarySlaboRotujace.Klasy.Schowek.Skopiuj(sb.ToString());
+                Schowek.Skopiuj(sb.ToString());
             }
             catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Kopiowanie", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }

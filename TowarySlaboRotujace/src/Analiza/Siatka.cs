@@ -127,7 +127,7 @@ namespace TowarySlaboRotujace.Analiza
                     widok.SortDescriptions.Clear();
                     widok.SortDescriptions.Add(new SortDescription(wlasciwosc, kierunek));
                 }
-                foreach (var k in grid.Columns) k.SortDirection = (ListSortDirection?)null;
+                foreach (var k in grid.Columns) k.SortDirection = null;
                 kol.SortDirection = kierunek;
             }
             catch (Exception ex)

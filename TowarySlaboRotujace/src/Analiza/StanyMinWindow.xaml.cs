@@ -12,6 +12,7 @@ using TowarySlaboRotujace.Dane;
 using TowarySlaboRotujace.Dane.Analiza;
 using TowarySlaboRotujace.Serwis;
 using TowarySlaboRotujace.Sfera;
+using TowarySlaboRotujace.UI_UserSettings;
 
 namespace TowarySlaboRotujace.Analiza
 {
@@ -23,11 +24,11 @@ namespace TowarySlaboRotujace.Analiza
 
         private readonly List<PozycjaZmianyStanow> _pozycje;
         private readonly ParametryAnalizy _parametryListy;
-        private readonly TowarySlaboRotujace.UI_UserSettings.Profil _profil;
+        private readonly Profil _profil;
         private CancellationTokenSource _anulowanie;
         private bool _zapisTrwa;
         public StanyMinWindow(IList<WierszAnalizy> wiersze, ParametryAnalizy parametryListy,
-            TowarySlaboRotujace.UI_UserSettings.Profil profil)
+            Profil profil)
         {
             InitializeComponent();
             _parametryListy = parametryListy;

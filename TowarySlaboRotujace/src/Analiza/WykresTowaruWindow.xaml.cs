@@ -67,7 +67,7 @@ namespace TowarySlaboRotujace.Analiza
             }
             catch (Exception ex)
             {
-                MainWindow.Loguj(("Wykres towaru " + towarId + ": ") + ex, ERodzajInfo.Blad);
+                MainWindow.Loguj("Wykres towaru " + towarId + ": " + ex, ERodzajInfo.Blad);
                 textLadowanie.Text = "Nie udało się pobrać danych: "
                     + PolaczenieSubiekta.OpiszBlad(ex, dane);
             }

@@ -25,10 +25,10 @@ namespace TowarySlaboRotujace.OProgramie
         public void OdswiezWersje()
         {
             runWersja.Text = "Wersja: " + UstawieniaGlobalne.Wersja;
-            linkWersja.Foreground = System.Windows.Media.Brushes.DarkGreen;
+            linkWersja.Foreground = Brushes.DarkGreen;
             if (UstawieniaGlobalne.CzyJestNowszaWersja())
             {
-                linkWersja.Foreground = System.Windows.Media.Brushes.DarkRed;
+                linkWersja.Foreground = Brushes.DarkRed;
                 runWersja.Text += " (jest już " + UstawieniaGlobalne.InfoOWersji[0] + ")";
             }
         }

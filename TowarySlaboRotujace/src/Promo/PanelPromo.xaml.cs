@@ -320,7 +320,7 @@ namespace TowarySlaboRotujace.Promo
                 {
                     return BrakWlasciwosci;
                 }
-                Marshal.GetNativeVariantForObject((int)OgraniczeniaPobierania, wynik);
+                Marshal.GetNativeVariantForObject(OgraniczeniaPobierania, wynik);
                 return WynikOk;
             }
 
