@@ -193,7 +193,7 @@ namespace TowarySlaboRotujace
             }
         }
 
-        // ------------------------------------------------------------------ STAŁE — ekran START
+        // ------------------------------------------------------------------ ekran START
 
         private DanePolaczenia DaneZKontrolek(string baza)
         {
@@ -623,7 +623,7 @@ namespace TowarySlaboRotujace
             ZmienExpanderNaCzerwono(expanderSfera);
         }
 
-        // ------------------------------------------------------------------ STAŁE — ekran START, licencja
+        // ------------------------------------------------------------------ ekran START, licencja
 
         private void buttonSprawdzLicencje_Click(object sender, RoutedEventArgs e)
         {
