@@ -87,7 +87,10 @@ LEFT JOIN (SELECT p.ob_TowId, SUM(p.ob_IloscMag) AS ilosc
 WHERE t.tw_Usuniety = 0
   AND (@wszystkieRodzaje = 1 OR t.tw_Rodzaj = 1)
   AND (@grupa IS NULL OR t.tw_IdGrupa = @grupa)
-  AND (ISNULL(st.stan, 0) <> 0 OR ISNULL(w.wartosc, 0) <> 0 OR ISNULL(sp.ilosc, 0) <> 0 OR ISNULL(rw.ilosc, 0) <> 0)
+  AND (ISNULL(st.stan, 0) <> 0 OR ISNULL(w.wartosc, 0) <> 0 OR ISNULL(sp.ilosc, 0) <> 0 OR ISNULL(rw.ilosc, 0) <> 0
+    OR (@przeszlosc = 1 AND EXISTS (SELECT 1 FROM dbo.dok_MagRuch A
+           WHERE A.mr_TowId = t.tw_Id AND A.mr_MagId IS NOT NULL AND A.mr_Data < @doPlus1 AND (@mag IS NULL OR A.mr_MagId = @mag)
+             AND A.mr_Ilosc > (SELECT ISNULL(SUM(C.mr_Ilosc), 0) FROM dbo.dok_MagRuch C WHERE C.mr_DoId = A.mr_Id AND C.mr_Data < @doPlus1))))
 OPTION (RECOMPILE)", ParametryListy(par), par.LimitCzasuSek, anulowanie);
 
             var wiersze = new List<WierszAnalizy>(tabela.Rows.Count);
@@ -117,7 +120,8 @@ OPTION (RECOMPILE)", ParametryListy(par), par.LimitCzasuSek, anulowanie);
                 { "odPoprz", par.DataOdPoprzedni },
                 { "mag", par.MagazynId ?? (object)null },
                 { "grupa", par.GrupaId ?? (object)null },
-                { "wszystkieRodzaje", par.WszystkieRodzaje }
+                { "wszystkieRodzaje", par.WszystkieRodzaje },
+                { "przeszlosc", par.OkresWPrzeszlosci }
             };
 
         private static WierszAnalizy ZWiersza(DataRow r)

@@ -80,7 +80,10 @@ namespace TowarySlaboRotujace.Dane.Analiza
             "WHERE t.tw_Usuniety = 0\n" +
             "  AND (@wszystkieRodzaje = 1 OR t.tw_Rodzaj = 1)\n" +
             "  AND (@grupa IS NULL OR t.tw_IdGrupa = @grupa)\n" +
-            "  AND (ISNULL(st.stan, 0) <> 0 OR ISNULL(w.wartosc, 0) <> 0 OR ISNULL(sp.ilosc, 0) <> 0 OR ISNULL(rw.ilosc, 0) <> 0)\n" +
+            "  AND (ISNULL(st.stan, 0) <> 0 OR ISNULL(w.wartosc, 0) <> 0 OR ISNULL(sp.ilosc, 0) <> 0 OR ISNULL(rw.ilosc, 0) <> 0\n" +
+            "    OR (@przeszlosc = 1 AND EXISTS (SELECT 1 FROM dbo.dok_MagRuch A\n" +
+            "           WHERE A.mr_TowId = t.tw_Id AND A.mr_MagId IS NOT NULL AND A.mr_Data < @doPlus1 AND (@mag IS NULL OR A.mr_MagId = @mag)\n" +
+            "             AND A.mr_Ilosc > (SELECT ISNULL(SUM(C.mr_Ilosc), 0) FROM dbo.dok_MagRuch C WHERE C.mr_DoId = A.mr_Id AND C.mr_Data < @doPlus1))))\n" +
             "OPTION (RECOMPILE)";
 
         public const string StanNaDzien =
