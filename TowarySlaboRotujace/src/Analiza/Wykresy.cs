@@ -195,7 +195,7 @@ namespace TowarySlaboRotujace.Analiza
             chart.YAxes = new[]
             {
                 new Axis { Labeler = etyk, MinLimit = Math.Min(0,
-                    sprzedaz.DefaultIfEmpty(0).Min()) }
+                    rodzaj == 1 ? 0 : sprzedaz.DefaultIfEmpty(0).Min()) }
             };
             chart.Series = new ISeries[] { sprzedazSerie, zapasSerie };
         }
