@@ -505,6 +505,7 @@ namespace TowarySlaboRotujace
                 var info = await SferaService.UruchomAsync(dane, nazwaOperatora, haslo);
                 if (!SferaDzialaNaAktywnymPodmiocie()) // użytkownik zmienił podmiot w trakcie
                 {
+                    await SferaService.ZakonczAsync();
                     UstawStatusSfery("Nieuruchomiona", Brushes.Black);
                     return false;
                 }
